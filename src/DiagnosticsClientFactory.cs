@@ -1,0 +1,15 @@
+using Jitdump.Dotnet;
+using Microsoft.Diagnostics.NETCore.Client;
+
+namespace Jitdump.Dotnet;
+
+class DiagnosticsClientFactory : IDiagnosticsClientFactory
+{
+    /// <summary>
+    /// Creates a new adapter per pid on every call; nothing is cached.
+    /// </summary>
+    public IDiagnosticsClient CreateClient(int pid)
+    {
+        return new DiagnosticsClientAdapter(pid);
+    }
+}
