@@ -78,15 +78,15 @@ internal sealed class AssemblyPdbScanner
         }
 
         return new AssemblyPdbScanSummary(
-            TotalCandidates: candidates.Length,
-            Embedded: statusCounts.GetValueOrDefault(PdbResolutionStatus.Embedded),
-            FoundExternal: statusCounts.GetValueOrDefault(PdbResolutionStatus.FoundExternal),
-            Missing: statusCounts.GetValueOrDefault(PdbResolutionStatus.Missing),
-            Rejected: statusCounts.GetValueOrDefault(PdbResolutionStatus.Rejected),
-            NotManagedAssembly: statusCounts.GetValueOrDefault(PdbResolutionStatus.NotManagedAssembly),
-            NoDebugInfo: statusCounts.GetValueOrDefault(PdbResolutionStatus.NoDebugInfo),
-            TotalSequencePoints: totalSequencePoints,
-            TotalDocuments: totalDocuments,
+            AssemblyCandidateCount: candidates.Length,
+            EmbeddedPdbCount: statusCounts.GetValueOrDefault(PdbResolutionStatus.Embedded),
+            ExternalPdbFoundCount: statusCounts.GetValueOrDefault(PdbResolutionStatus.FoundExternal),
+            MissingPdbCount: statusCounts.GetValueOrDefault(PdbResolutionStatus.Missing),
+            RejectedPdbCount: statusCounts.GetValueOrDefault(PdbResolutionStatus.Rejected),
+            NotManagedAssemblyCount: statusCounts.GetValueOrDefault(PdbResolutionStatus.NotManagedAssembly),
+            NoDebugInfoCount: statusCounts.GetValueOrDefault(PdbResolutionStatus.NoDebugInfo),
+            SequencePointCount: totalSequencePoints,
+            DocumentCount: totalDocuments,
             SequencePoints: allSequencePoints);
     }
 

@@ -90,6 +90,32 @@ public sealed partial class EventPipeCollector : IEventPipeCollector, IDisposabl
         }
     }
 
+    public void Stop(int pid)
+    {
+        if (!sessions.Remove(pid, out var entry))
+        {
+            return;
+        }
+
+        try
+        {
+            Console.WriteLine($"EventPipe stop requested for PID {pid}");
+            entry.Session.Stop();
+        }
+        catch (Exception ex)
+        {
+            // The target may already have exited; the reader still drains what was sent.
+            Console.Error.WriteLine($"EventPipe session stop failed for PID {pid}: {ex.Message}");
+        }
+
+        if (!WaitForReader(pid, entry.Reader, ReaderDrainTimeout))
+        {
+            Console.Error.WriteLine($"EventPipe reader for PID {pid} did not finish within {ReaderDrainTimeout.TotalSeconds:n0}s; {entry.OutputPath} may be incomplete");
+        }
+
+        TryDisposeSession(pid, entry.Session);
+    }
+
     public void Dispose()
     {
         // Keys are copied first because Stop changes the dictionary while it is being iterated.

@@ -20,6 +20,15 @@ internal enum CodeLoadRecordStatus
 }
 
 /// <summary>
+/// Jitdump record ids used when rewriting a jitdump file.
+/// </summary>
+internal enum JitdumpRecordType : uint
+{
+  CodeLoad = 0,
+  CodeDebugInfo = 2,
+}
+
+/// <summary>
 /// Abstraction over a runtime's diagnostics channel, so tests can replace the real connection.
 /// </summary>
 public interface IDiagnosticsClient

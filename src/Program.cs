@@ -24,7 +24,7 @@ class Program
         {
             args = Args.Parse(argv);
         }
-        catch (ArgumentException e)
+        catch (Exception e) when (e is ArgumentException or FormatException or OverflowException)
         {
             Console.Error.WriteLine(e.Message);
             return 1;
