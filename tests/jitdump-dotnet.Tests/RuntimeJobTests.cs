@@ -49,6 +49,7 @@ public class RuntimeJobTests(CaptureFixture capture) : IClassFixture<CaptureFixt
     {
         var pid = capture.Target.Id;
         Assert.Equal(0, capture.ExitCode);
+        Assert.Contains($"EventPipeSession disposed for PID {pid}", capture.Output);
         Assert.Contains($"jitdump disabled for PID {pid}", capture.Output);
         Assert.True(new FileInfo(Path.Combine(capture.OutputDirectory, $"jit-{pid}.dump")).Length > 40);
         Assert.True(new FileInfo(Path.Combine(capture.OutputDirectory, $"eventpipe-{pid}.nettrace")).Length > 0);
