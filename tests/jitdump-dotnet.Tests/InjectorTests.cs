@@ -125,16 +125,16 @@ public class InjectorTests
         runtimes.Environments[3] = new();
         runtimes.Files.AddRange(["/tmp/dotnet-diagnostic-1-1-socket", "/tmp/other-file"]);
 
-        IDisposable live = new InjectorLive("/out", runtimes, runtimes, runtimes, Stream.Null, false, runtimes);
+        var live = new InjectorLive("/out", runtimes, runtimes, runtimes, Stream.Null, false, runtimes);
         Assert.Empty(runtimes.Calls);
 
         runtimes.Files.AddRange(["/tmp/dotnet-diagnostic-2-1-socket", "/tmp/dotnet-diagnostic-3-1-socket"]);
-        ((InjectorLive)live).PollRuntimes();
-        ((InjectorLive)live).PollRuntimes();
+        live.PollRuntimes();
+        live.PollRuntimes();
         Assert.Equal(["3: start /out", "3: set DOTNET_PerfMapJitDumpPath=/out", "3: enable JitDump"], runtimes.Calls);
 
         runtimes.Calls.Clear();
-        live.Dispose();
+        ((IDisposable)live).Dispose();
         Assert.Equal(["3: stop", "3: set DOTNET_PerfMapJitDumpPath=", "3: disable"], runtimes.Calls);
     }
 

@@ -206,10 +206,13 @@ public sealed class MergeTests : IDisposable
         return record;
     }
 
-    private static List<(uint Type, byte[] Bytes)> Records(byte[] data)
+    /// <summary>
+    /// The records of a jitdump, each with its type, after the header of the size it declares.
+    /// </summary>
+    internal static List<(uint Type, byte[] Bytes)> Records(byte[] data)
     {
         var records = new List<(uint, byte[])>();
-        for (var offset = 40; offset < data.Length;)
+        for (var offset = (int)BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(8)); offset + 16 <= data.Length;)
         {
             var size = (int)BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(offset + 4));
             records.Add((BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(offset)), data[offset..(offset + size)]));

@@ -146,26 +146,18 @@ public class RuntimeJobTests(CaptureFixture capture) : IClassFixture<CaptureFixt
     /// <summary>
     /// The distinct source files named by the JIT_CODE_DEBUG_INFO records of a jitdump.
     /// </summary>
-    internal static HashSet<string> DebugInfoSourceFiles(string path)
+    private static HashSet<string> DebugInfoSourceFiles(string path)
     {
-        var data = File.ReadAllBytes(path);
         var files = new HashSet<string>();
-        var offset = (int)BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(8));
-        while (offset + 16 <= data.Length)
+        foreach (var (_, record) in MergeTests.Records(File.ReadAllBytes(path)).Where(record => record.Type == 2))
         {
-            var size = (int)BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(offset + 4));
-            if (BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(offset)) == 2)
+            var entry = 32;
+            for (var i = 0UL; i < BinaryPrimitives.ReadUInt64LittleEndian(record.AsSpan(24)); i++)
             {
-                var entry = offset + 32;
-                for (var i = 0UL; i < BinaryPrimitives.ReadUInt64LittleEndian(data.AsSpan(offset + 24)); i++)
-                {
-                    var end = Array.IndexOf(data, (byte)0, entry + 16);
-                    files.Add(Encoding.UTF8.GetString(data, entry + 16, end - entry - 16));
-                    entry = end + 1;
-                }
+                var end = Array.IndexOf(record, (byte)0, entry + 16);
+                files.Add(Encoding.UTF8.GetString(record, entry + 16, end - entry - 16));
+                entry = end + 1;
             }
-
-            offset += size;
         }
 
         return files;
