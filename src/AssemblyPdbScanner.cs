@@ -71,7 +71,7 @@ internal sealed class AssemblyPdbScanner
                 or BadImageFormatException)
             {
                 // A failure after Resolve has already counted its status is counted again as
-                // Rejected, so status totals can exceed TotalCandidates.
+                // Rejected, so status totals can exceed AssemblyCandidateCount.
                 statusCounts[PdbResolutionStatus.Rejected] = statusCounts.GetValueOrDefault(PdbResolutionStatus.Rejected) + 1;
                 Console.Error.WriteLine($"Skipping assembly candidate {assemblyPath}: {exception.Message}");
             }
