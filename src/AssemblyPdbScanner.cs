@@ -1,7 +1,3 @@
-using System.Collections.Immutable;
-using System.Reflection.Metadata;
-using System.Reflection.PortableExecutable;
-
 namespace Jitdump.Dotnet;
 
 /// <summary>

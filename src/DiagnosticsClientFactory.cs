@@ -1,6 +1,3 @@
-using Jitdump.Dotnet;
-using Microsoft.Diagnostics.NETCore.Client;
-
 namespace Jitdump.Dotnet;
 
 class DiagnosticsClientFactory : IDiagnosticsClientFactory

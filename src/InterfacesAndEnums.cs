@@ -1,9 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.Tracing;
-using System.Reflection.Metadata;
-using System.Reflection.Metadata.Ecma335;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Diagnostics.NETCore.Client;
 
 namespace Jitdump.Dotnet;

@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Jitdump.Dotnet;
 using Jitdump.Dotnet.Injector;
-using Microsoft.Diagnostics.NETCore.Client;
 
 namespace Jitdump.Dotnet;
 

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Jitdump.Dotnet;
 
 namespace Jitdump.Dotnet.Injector;
 
