@@ -31,7 +31,7 @@ public record Args
         var mergeMode = false;
         var attachAll = false;
         var version = false;
-        var mergeInputDir = (string?)null;
+        string? mergeInputDir = null;
 
         // Options may appear in any order and repeated options overwrite earlier values; each
         // value option advances i past its value.

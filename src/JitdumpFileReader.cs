@@ -68,7 +68,7 @@ internal class JitdumpFileReader
                 if (size > int.MaxValue)
                 {
                     invalidRecords++;
-                    fileStream.Position = recordOffset + (long)size;
+                    fileStream.Position = recordOffset + size;
                     recordCount++;
                     continue;
                 }
