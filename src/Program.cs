@@ -93,7 +93,7 @@ class Program
 
 
             var diagnosticsClientFactory = new DiagnosticsClientFactory();
-            var sequencePointCollector = new EventPipeCollector();
+            var eventPipeCollector = new EventPipeCollector();
             try
             {
                 var enabler = new JitdumpEnablerDisabler();
@@ -108,7 +108,7 @@ class Program
                         diagnosticsClientFactory,
                         userActionsFile,
                         args.AttachAll,
-                        sequencePointCollector))
+                        eventPipeCollector))
                     {
                         while (running)
                         {
@@ -127,7 +127,7 @@ class Program
                             diagnosticsClientFactory,
                             userActionsFile,
                             args.Pid.Value,
-                            sequencePointCollector);
+                            eventPipeCollector);
 
                         // Looking up the process throws if the pid does not exist; that is
                         // reported as exit code 2.
@@ -150,7 +150,7 @@ class Program
             finally
             {
                 // Disposed after the injectors so their shutdown can still use the collector.
-                sequencePointCollector.Dispose();
+                eventPipeCollector.Dispose();
             }
         }
         finally
