@@ -185,13 +185,13 @@ internal class JitdumpFileReader
 
         // The name's terminator must fall before the code bytes, otherwise the name would run into
         // them.
-        var methodTerminator2 = Array.IndexOf(data, (byte)0, methodNameStart, codeStart - methodNameStart);
-        if (methodTerminator2 < 0)
+        var methodNameTerminator = Array.IndexOf(data, (byte)0, methodNameStart, codeStart - methodNameStart);
+        if (methodNameTerminator < 0)
         {
             return new CodeLoadRecordResult(CodeLoadRecordStatus.Invalid, null);
         }
 
-        var methodName = Encoding.UTF8.GetString(data, methodNameStart, methodTerminator2 - methodNameStart);
+        var methodName = Encoding.UTF8.GetString(data, methodNameStart, methodNameTerminator - methodNameStart);
 
         return new CodeLoadRecordResult(
             CodeLoadRecordStatus.Parsed,
