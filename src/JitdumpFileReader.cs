@@ -61,7 +61,7 @@ internal class JitdumpFileReader
                     $"Invalid jitdump record at offset {recordOffset}: id={id}, size={size}.");
             }
 
-            if (id == 0)
+            if (id == (uint)JitdumpRecordType.CodeLoad)
             {
                 // Record bytes are read into an array indexed by int, so a larger code-load record
                 // is counted as invalid and skipped rather than read.
