@@ -128,9 +128,8 @@ internal class JitdumpFileReader
     }
 
     /// <summary>
-    /// Layout past the 16-byte header: pid and tid, vma at 32, code address at 40 is read as the
-    /// size field here, code size at 48 as the index; then the NUL-terminated name and the code
-    /// bytes fill the rest.
+    /// Layout past the 16-byte header: pid and tid, vma at 24, code address at 32, code size at 40
+    /// and code index at 48; then the NUL-terminated name and the code bytes fill the rest.
     /// </summary>
     private static CodeLoadRecordResult ReadCodeLoadRecord(byte[] data, int recordOffset, int recordSize)
     {
