@@ -5,7 +5,7 @@ using System.Text.Encodings.Web;
 namespace Jitdump.Dotnet;
 
 /// <summary>
-/// An immutable envelope for a user action emitted on <c>--json</c> standard output,
+/// An immutable envelope for a user action written to the <c>--user-actions-file</c> output,
 /// pairing an action with its time and process identifier. It is a value type, so equality is structural.
 /// Which additional properties are present depends on the specific <see cref="Action"/> type carried inside it.
 /// </summary>
@@ -63,7 +63,7 @@ public static class UserActionsWriter
 {
     /// <summary>
     /// Writes one <see cref="UserActionRecord"/> as a compact JSON object (JSON Lines convention) followed by a newline,
-    /// into <paramref name="output"/> (standard output under <c>--json</c>).
+    /// into <paramref name="output"/> (the <c>--user-actions-file</c> output).
     /// </summary>
     public static void WriteAsJson(Stream output, DateTimeOffset timestamp, int pid, UserActionBaseType action)
     {
