@@ -14,7 +14,7 @@ internal enum CodeLoadRecordStatus
 }
 
 /// <summary>
-/// Jitdump record ids used when rewriting a jitdump file.
+/// Jitdump record ids used when reading and rewriting a jitdump file.
 /// </summary>
 internal enum JitdumpRecordType : uint
 {
